@@ -500,7 +500,7 @@ namespace SmartDecoder
 
                     if ((numBytes & 0x80) == 0) {
                         v_StringLength = numBytes;
-                    } else if ((numBytes & 0x80) == 0x80) {
+                    } else if ((numBytes & 0xC0) == 0x80) {
                         v_StringLength = checked(((numBytes & 0x3F) << 8) + file.BaseStream.ReadByte());
                     } else {
                         v_StringLength = checked(((numBytes & 0x1F) << 24) + (file.BaseStream.ReadByte() << 16) + (file.BaseStream.ReadByte() << 8) + file.BaseStream.ReadByte());
@@ -516,7 +516,7 @@ namespace SmartDecoder
                     v_Item.SubItems.Add(string.Intern(Encoding.UTF8.GetString(Convert.FromBase64String(v_String))));
 
                     this.LV.Items.Add(v_Item);
-                    v_I = checked(v_I + numBytes);
+                    v_I = checked((int)file.BaseStream.Position + e_I - 1);
                 }
 
                 catch (Exception ex) {

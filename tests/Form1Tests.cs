@@ -11,7 +11,9 @@ namespace SmartDecoder.Tests
     //Each test decodes a stream file of its own through the form that Main runs, shown under Xvfb.
     public class Form1Tests : IDisposable
     {
-        private static readonly string[] Values = { "Tail", "Short one", "End" };
+        //Values whose entries have one-, two- and four-byte length prefixes.
+        private static readonly string[] Values = { "Tail", string.Concat(Enumerable.Repeat("The quick brown fox jumps over the lazy dog. ", 60)),
+            "Short one", new string('Z', 15000), "End" };
         private readonly Form1 form = My.MyProject.Forms.Form1;
         private readonly string path = Path.GetTempFileName();
 
@@ -56,8 +58,8 @@ namespace SmartDecoder.Tests
         [Fact]
         public void DecodeListsEveryStringByItsOffset()
         {
-            Assert.Equal("Strings found : 3", form.Label1.Text);
-            Assert.Equal(new[] { "0", "9", "22" }, Column(form.LV, 0));
+            Assert.Equal("Strings found : 5", form.Label1.Text);
+            Assert.Equal(new[] { "0", "9", "3611", "3624", "23628" }, Column(form.LV, 0));
             Assert.Equal(Values, Column(form.LV, 1));
         }
 
@@ -65,16 +67,16 @@ namespace SmartDecoder.Tests
         public void SelectingARowShowsItsValue()
         {
             form.LV.Items[1].Selected = true;
-            Assert.Equal("Short one", form.TextBox2.Text);
+            Assert.Equal(Values[1], form.TextBox2.Text);
         }
 
         [Fact]
         public void HeadersSortValueAsTextAndIdAsNumber()
         {
             ClickColumn(1);
-            Assert.Equal(new[] { "End", "Short one", "Tail" }, Column(form.LV, 1));
+            Assert.Equal(new[] { "23628", "3611", "0", "9", "3624" }, Column(form.LV, 0));
             ClickColumn(0);
-            Assert.Equal(new[] { "0", "9", "22" }, Column(form.LV, 0));
+            Assert.Equal(new[] { "0", "9", "3611", "3624", "23628" }, Column(form.LV, 0));
         }
 
         [Fact]
@@ -82,17 +84,17 @@ namespace SmartDecoder.Tests
         {
             ClickColumn(0);
             ClickColumn(0);
-            Assert.Equal(new[] { "22", "9", "0" }, Column(form.LV, 0));
+            Assert.Equal(new[] { "23628", "3624", "3611", "9", "0" }, Column(form.LV, 0));
             ClickColumn(0);
-            Assert.Equal(new[] { "0", "9", "22" }, Column(form.LV, 0));
+            Assert.Equal(new[] { "0", "9", "3611", "3624", "23628" }, Column(form.LV, 0));
         }
 
         [Fact]
         public void SearchListsMatchesIgnoringCase()
         {
             Search("SHORT");
-            Assert.Equal(new[] { "1" }, Column(form.LV2, 0));
-            Assert.Equal(new[] { "9" }, Column(form.LV2, 1));
+            Assert.Equal(new[] { "2" }, Column(form.LV2, 0));
+            Assert.Equal(new[] { "3611" }, Column(form.LV2, 1));
         }
 
         [Fact]
@@ -106,8 +108,8 @@ namespace SmartDecoder.Tests
         public void SelectingAResultSelectsItsRow()
         {
             Search("e");
-            form.LV2.Items[1].Selected = true;
-            Assert.Equal(new[] { "22" }, form.LV.SelectedItems.Cast<ListViewItem>().Select(item => item.Text));
+            form.LV2.Items[2].Selected = true;
+            Assert.Equal(new[] { "23628" }, form.LV.SelectedItems.Cast<ListViewItem>().Select(item => item.Text));
         }
     }
 }
