@@ -568,6 +568,7 @@ namespace SmartDecoder
                     v_Item1 = new ListViewItem();
                     v_Item1.Text = v_I.ToString();
                     v_Item1.SubItems.Add(this.LV.Items[v_I].SubItems[0].Text);
+                    v_Item1.Tag = this.LV.Items[v_I];
                     this.LV2.Items.Add(v_Item1);
                 }
                 v_I += 1;
@@ -579,16 +580,16 @@ namespace SmartDecoder
         {
             if (this.LV2.SelectedItems.Count == 0)
                 return;
-            this.LV.Items[Conversions.ToInteger(this.LV2.SelectedItems[0].Text)].Selected = true;
-            this.LV.Items[Conversions.ToInteger(this.LV2.SelectedItems[0].Text)].EnsureVisible();
+            ((ListViewItem)this.LV2.SelectedItems[0].Tag).Selected = true;
+            ((ListViewItem)this.LV2.SelectedItems[0].Tag).EnsureVisible();
         }
 
         private void LV2_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (this.LV2.SelectedItems.Count == 0)
                 return;
-            this.LV.Items[Conversions.ToInteger(this.LV2.SelectedItems[0].Text)].Selected = true;
-            this.LV.Items[Conversions.ToInteger(this.LV2.SelectedItems[0].Text)].EnsureVisible();
+            ((ListViewItem)this.LV2.SelectedItems[0].Tag).Selected = true;
+            ((ListViewItem)this.LV2.SelectedItems[0].Tag).EnsureVisible();
         }
 
         private void Form1_Load(object sender, EventArgs e)

@@ -105,9 +105,10 @@ namespace SmartDecoder.Tests
         }
 
         [Fact]
-        public void SelectingAResultSelectsItsRow()
+        public void SelectingAResultSelectsItsRowAfterTheListIsSorted()
         {
             Search("e");
+            ClickColumn(1);
             form.LV2.Items[2].Selected = true;
             Assert.Equal(new[] { "23628" }, form.LV.SelectedItems.Cast<ListViewItem>().Select(item => item.Text));
         }
