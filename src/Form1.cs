@@ -435,19 +435,17 @@ namespace SmartDecoder
         private void Button1_Click(object sender, EventArgs e)
         {
             byte[] cryptKey = new byte[] {
-		(byte)0,
-		(byte)0,
-		(byte)0,
-		(byte)0,
-		(byte)0,
-		(byte)0,
-		(byte)0,
-		(byte)0
+		0,
+		0,
+		0,
+		0,
+		0,
+		0,
+		0,
+		0
 	};
-            int i = 0;
-            int e_I = 0;
-            int v_I;
-            byte[] v;
+            int keyOffset = 0;
+            int offset;
             StreamReader file;
 
             if (Operators.CompareString(this.TextBox1.Text.Trim(), string.Empty, false) == 0) {
@@ -477,46 +475,45 @@ namespace SmartDecoder
             this.Lv_Cols[1].Order = Form1.OrderStyle.None;
             this.LV.Sorting = SortOrder.None;
             this.LV.ListViewItemSorter = null;
-            v = cryptKey;
-            int num3 = checked((int)(file.BaseStream.Length - 1L));
-            v_I = i;
-            while (v_I <= num3) {
-                byte[] v_A;
-                ListViewItem v_Item;
-                string v_String;
+            int lastOffset = checked((int)(file.BaseStream.Length - 1L));
+            offset = 0;
+            while (offset <= lastOffset) {
+                byte[] base64Bytes;
+                ListViewItem item;
+                string base64Text;
 
                 try {
-                    int v_I2 = 0;
-                    int v_Sum = v[v_I2] + v[v_I2 + 1];
-                    while (v_I2 < v.Length - 1) {
-                        e_I ^= v_Sum;
-                        v_I2 += 2;
+                    int keyIndex = 0;
+                    int keySum = cryptKey[keyIndex] + cryptKey[keyIndex + 1];
+                    while (keyIndex < cryptKey.Length - 1) {
+                        keyOffset ^= keySum;
+                        keyIndex += 2;
                     }
 
-                    file.BaseStream.Position = checked(v_I - e_I);
+                    file.BaseStream.Position = checked(offset - keyOffset);
 
-                    int numBytes = file.BaseStream.ReadByte();
-                    int v_StringLength = 0;
+                    int firstByte = file.BaseStream.ReadByte();
+                    int stringLength = 0;
 
-                    if ((numBytes & 0x80) == 0) {
-                        v_StringLength = numBytes;
-                    } else if ((numBytes & 0xC0) == 0x80) {
-                        v_StringLength = checked(((numBytes & 0x3F) << 8) + file.BaseStream.ReadByte());
+                    if ((firstByte & 0x80) == 0) {
+                        stringLength = firstByte;
+                    } else if ((firstByte & 0xC0) == 0x80) {
+                        stringLength = checked(((firstByte & 0x3F) << 8) + file.BaseStream.ReadByte());
                     } else {
-                        v_StringLength = checked(((numBytes & 0x1F) << 24) + (file.BaseStream.ReadByte() << 16) + (file.BaseStream.ReadByte() << 8) + file.BaseStream.ReadByte());
+                        stringLength = checked(((firstByte & 0x1F) << 24) + (file.BaseStream.ReadByte() << 16) + (file.BaseStream.ReadByte() << 8) + file.BaseStream.ReadByte());
                     }
 
-                    v_A = new byte[v_StringLength];
-                    file.BaseStream.Read(v_A, 0, v_StringLength);
+                    base64Bytes = new byte[stringLength];
+                    file.BaseStream.Read(base64Bytes, 0, stringLength);
 
-                    v_String = Encoding.ASCII.GetString(v_A);
+                    base64Text = Encoding.ASCII.GetString(base64Bytes);
 
-                    v_Item = new ListViewItem();
-                    v_Item.Text = v_I.ToString();
-                    v_Item.SubItems.Add(string.Intern(Encoding.UTF8.GetString(Convert.FromBase64String(v_String))));
+                    item = new ListViewItem();
+                    item.Text = offset.ToString();
+                    item.SubItems.Add(string.Intern(Encoding.UTF8.GetString(Convert.FromBase64String(base64Text))));
 
-                    this.LV.Items.Add(v_Item);
-                    v_I = checked((int)file.BaseStream.Position + e_I - 1);
+                    this.LV.Items.Add(item);
+                    offset = checked((int)file.BaseStream.Position + keyOffset - 1);
                 }
 
                 catch (Exception ex) {
@@ -524,15 +521,15 @@ namespace SmartDecoder
                     ProjectData.ClearProjectError();
                 }
                 try {
-                    this.ProgressBar1.Value = checked((int)Math.Round((double)v_I / (double)file.BaseStream.Length * 100d));
+                    this.ProgressBar1.Value = checked((int)Math.Round((double)offset / file.BaseStream.Length * 100d));
                 }
 
-                catch (Exception ex3) {
-                    ProjectData.SetProjectError(ex3);
+                catch (Exception ex) {
+                    ProjectData.SetProjectError(ex);
                     ProjectData.ClearProjectError();
                 }
                 Application.DoEvents();
-                v_I += 1;
+                offset += 1;
             }
             file.Close();
             this.LV.EndUpdate();
