@@ -426,10 +426,10 @@ namespace SmartDecoder
 
         private void Button2_Click(object sender, EventArgs e)
         {
-            OpenFileDialog x = new OpenFileDialog();
-            if (x.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                this.TextBox1.Text = x.FileName;
-            x.Dispose();
+            OpenFileDialog dialog = new OpenFileDialog();
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                this.TextBox1.Text = dialog.FileName;
+            dialog.Dispose();
         }
 
         private void Button1_Click(object sender, EventArgs e)
@@ -549,26 +549,26 @@ namespace SmartDecoder
 
         private void Button3_Click(object sender, EventArgs e)
         {
-            ListViewItem v_Item1;
-            int v_I;
-            string v_String;
+            ListViewItem result;
+            int index;
+            string searchText;
 
             if ((Operators.CompareString(this.TextBox3.Text.Trim(), string.Empty, false) == 0) | (this.LV.Items.Count == 0))
                 return;
             this.LV2.Items.Clear();
             this.LV2.BeginUpdate();
-            v_String = Strings.LCase(this.TextBox3.Text.Trim());
-            int num = checked(this.LV.Items.Count - 1);
-            v_I = 0;
-            while (v_I <= num) {
-                if (!(Strings.InStr(Strings.LCase(this.LV.Items[v_I].SubItems[1].Text), v_String, CompareMethod.Binary) == 0)) {
-                    v_Item1 = new ListViewItem();
-                    v_Item1.Text = v_I.ToString();
-                    v_Item1.SubItems.Add(this.LV.Items[v_I].SubItems[0].Text);
-                    v_Item1.Tag = this.LV.Items[v_I];
-                    this.LV2.Items.Add(v_Item1);
+            searchText = Strings.LCase(this.TextBox3.Text.Trim());
+            int lastIndex = checked(this.LV.Items.Count - 1);
+            index = 0;
+            while (index <= lastIndex) {
+                if (!(Strings.InStr(Strings.LCase(this.LV.Items[index].SubItems[1].Text), searchText, CompareMethod.Binary) == 0)) {
+                    result = new ListViewItem();
+                    result.Text = index.ToString();
+                    result.SubItems.Add(this.LV.Items[index].SubItems[0].Text);
+                    result.Tag = this.LV.Items[index];
+                    this.LV2.Items.Add(result);
                 }
-                v_I += 1;
+                index += 1;
             }
             this.LV2.EndUpdate();
         }
